@@ -435,19 +435,21 @@ namespace Zebra.Sdk.Comm.Usb.Direct
                 // Lower-casing means the returned field is lower case, for example "MDL:ZXP Series
                 // 3;" gives "zxp series 3".
                 deviceId = deviceId.ToLower();
-                int indexStart = deviceId.IndexOf("mdl:", StringComparison.OrdinalIgnoreCase);
+                string mdl = "mdl:";
+                int indexStart = deviceId.IndexOf(mdl, StringComparison.OrdinalIgnoreCase);
                 if (indexStart == -1)
                 {
-                    indexStart = deviceId.IndexOf("model:", StringComparison.OrdinalIgnoreCase);
+                    mdl = "model:";
+                    indexStart = deviceId.IndexOf(mdl, StringComparison.OrdinalIgnoreCase);
                 }
                 if (indexStart >= 0)
                 {
                     int indexEnd = deviceId.IndexOf(";", indexStart, StringComparison.OrdinalIgnoreCase);
                     if (indexEnd > indexStart)
                     {
-                        // The value starts four characters past the key and runs up to the first
+                        // The value starts past the key that matched and runs up to the first
                         // ';' after it.
-                        model = deviceId.Substring(indexStart + 4, indexEnd - (indexStart + 4));
+                        model = deviceId.Substring(indexStart + mdl.Length, indexEnd - (indexStart + mdl.Length));
                     }
                 }
             }
