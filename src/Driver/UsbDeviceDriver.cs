@@ -32,10 +32,9 @@ namespace Zebra.Sdk.Comm.Usb.Driver
         const int PRINTER_ALL_ACCESS = 0xF000C;
 
         /// <summary>
-        /// This is static, so every instance and both listing methods share one map of open
-        /// printers keyed by name.
+        /// Each instance keeps its own map of the printers it opened, keyed by name.
         /// </summary>
-        private static OpenPrinters openPrinters = new OpenPrinters();
+        private OpenPrinters openPrinters = new OpenPrinters();
 
         /// <summary>
         /// Get the list of Zebra printer installed.
@@ -331,8 +330,7 @@ namespace Zebra.Sdk.Comm.Usb.Driver
                 {
                     if (openPrinters != null)
                     {
-                        // Because the map is static, disposing any instance closes every printer
-                        // opened through all instances.
+                        // Closes every printer opened through this instance.
                         openPrinters.Dispose();
                     }
                 }
