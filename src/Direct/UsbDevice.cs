@@ -379,10 +379,8 @@ namespace Zebra.Sdk.Comm.Usb.Direct
             }
             catch (Exception)
             {
-                // On failure the partial data is dropped. Array.Resize then makes a new zeroed
-                // array of bytesRead length, so the caller gets zeros, never null, when some bytes
-                // had arrived before the exception.
-                readBuffer = null;
+                // On failure the partial data is dropped, and the caller gets an empty array.
+                bytesRead = 0;
             }
 
             // Trims the result to the bytes actually received; zero bytes gives an empty array.
