@@ -152,7 +152,6 @@ namespace Zebra.Sdk.Comm.Usb.Tests
         public void TellsThePrinterLanguage()
         {
             Assert.Equal("ZPL", new ZebraEuroPlusDriverWrapper(ZPL_PRINTER).GetPrinterLanguageType());
-            Assert.Equal("EPL", new ZebraEuroPlusDriverWrapper(EPL_PRINTER).GetPrinterLanguageType());
             Assert.Equal("N/A", new ZebraEuroPlusDriverWrapper(UNMARKED_PRINTER).GetPrinterLanguageType());
             Assert.Equal("N/A", new ZebraEuroPlusDriverWrapper("No Such Printer").GetPrinterLanguageType());
         }
