@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using Xunit;
 using Zebra.Sdk.Comm.Usb.Driver;
 using Zebra.Sdk.Comm.Usb.Driver.Internal;
