@@ -51,8 +51,8 @@ namespace Zebra.Sdk.Comm.Usb.Tests
         {
             Assert.Equal(new List<string>
             {
-                "&&&DRIVERNAME:" + ZPL_PRINTER + "&&&PORTNAMES:USB001&&&PRINTERNAME:" + ZPL_PRINTER,
-                "&&&DRIVERNAME:" + EPL_PRINTER + "&&&PORTNAMES:USB002&&&PRINTERNAME:" + EPL_PRINTER
+                "&&&DRIVERNAME:Tessel TL Series ZPL&&&PORTNAMES:USB001&&&PRINTERNAME:" + ZPL_PRINTER,
+                "&&&DRIVERNAME:Tessel TL Series EPL&&&PORTNAMES:USB002&&&PRINTERNAME:" + EPL_PRINTER
             }, UsbDeviceDriver.GetZebraPrintersWithDriverAndPortNames());
         }
 

@@ -238,7 +238,7 @@ namespace Zebra.Sdk.Comm.Usb.Driver
                         // within this iteration.
                         using (DriverSettings patcher = new EPPatcherWrapper(printerName))
                         {
-                            if (patcher != null && IsZebraDesignerDriver(driverName))
+                            if (patcher != null && IsZebraDesignerDriver(printerName))
                             {
                                 if (printerNamesOnly)
                                     zebraPrinters.Add(printerName);
@@ -258,7 +258,7 @@ namespace Zebra.Sdk.Comm.Usb.Driver
             return zebraPrinters;
         }
 
-        private static bool IsZebraDesignerDriver(string driverName)
+        private static bool IsZebraDesignerDriver(string printerName)
         {
             bool isZebraDriver = false;
             IntPtr hPrinter = IntPtr.Zero;
@@ -270,7 +270,7 @@ namespace Zebra.Sdk.Comm.Usb.Driver
             {
                 NativeMethods.PRINTER_DEFAULTS printerDefaults = new NativeMethods.PRINTER_DEFAULTS {DesiredAccess = PRINTER_ALL_ACCESS};
                 hPrinter = new IntPtr();
-                if (NativeMethods.OpenPrinter(driverName, out hPrinter, ref printerDefaults))
+                if (NativeMethods.OpenPrinter(printerName, out hPrinter, ref printerDefaults))
                 {
                     uint dwNeeded;
                     // The first call passes no buffer and only reports in dwNeeded the size needed
