@@ -86,6 +86,10 @@ namespace Zebra.Sdk.Comm.Usb.Tests
 
             Assert.Equal(4, driver.SendBinaryDataToPrinter(ZPL_PRINTER, new byte[] { 0x7E, 0x48, 0x53, 0x0D }));
             Assert.Equal("~HS\r", Received(ZPL_PRINTER));
+
+            // Bytes that are not UTF-8 text, such as "°C" in code page 1252, reach it unchanged.
+            Assert.Equal(2, driver.SendBinaryDataToPrinter(ZPL_PRINTER, new byte[] { 0xB0, 0x43 }));
+            Assert.Equal(new byte[] { 0x7E, 0x48, 0x53, 0x0D, 0xB0, 0x43 }, File.ReadAllBytes(PrinterFile(ZPL_PRINTER, ".out")));
         }
 
         [Fact]

@@ -112,6 +112,13 @@ namespace Zebra.Sdk.Comm.Usb.Driver.Internal
         [DllImport("winspool.drv", EntryPoint = "GetPrinterDataA", CharSet = CharSet.Ansi, ExactSpelling = true, SetLastError = true, BestFitMapping = false, ThrowOnUnmappableChar = true)]
         internal static extern UInt32 GetPrinterData(IntPtr hPrinter, [MarshalAs(UnmanagedType.LPStr)]string pValueName, out UInt32 pType, byte[] pData, Int32 nSize, out UInt32 pcbNeeded);
 
+        /// <summary>
+        /// The same call with the value name as bytes, ending with a zero byte, so a command that
+        /// carries the caller's data reaches the driver byte for byte.
+        /// </summary>
+        [DllImport("winspool.drv", EntryPoint = "GetPrinterDataA", ExactSpelling = true, SetLastError = true)]
+        internal static extern UInt32 GetPrinterData(IntPtr hPrinter, byte[] pValueName, out UInt32 pType, byte[] pData, Int32 nSize, out UInt32 pcbNeeded);
+
         [DllImport("kernel32.dll", EntryPoint = "LoadLibraryA", CharSet = CharSet.Ansi, ExactSpelling = true, SetLastError = true, BestFitMapping = false, ThrowOnUnmappableChar = true)]
         internal static extern IntPtr LoadLibrary([MarshalAs(UnmanagedType.LPStr)]string lpLibFileName);
 

@@ -108,8 +108,9 @@ namespace Zebra.Sdk.Comm.Usb.Driver.Internal
 
             if (IsConnectionOpen())
             {
-                // The command name and the caller's bytes form one value name: "NLMPassThrough"
-                // plus 5 bytes gives 19 bytes.
+                // The command name and the caller's bytes form one value name, passed as bytes:
+                // "NLMPassThrough" plus 5 bytes and the closing zero byte gives 20 bytes. A zero
+                // byte in the data ends the name there.
                 byte[] NLMCommNames = MergeCallerDataWithNlmCommand(data, bytesToWrite, WRITE_BIDI_CHANNEL_CMD);
                 if (NLMCommNames != null)
                 {
@@ -118,7 +119,7 @@ namespace Zebra.Sdk.Comm.Usb.Driver.Internal
                         UInt32 outType;
                         // The caller's buffer also receives the driver's reply, and the returned
                         // count is the length of that reply.
-                        if (NativeMethods.GetPrinterData(openPrinterHandle, Encoding.UTF8.GetString(NLMCommNames),
+                        if (NativeMethods.GetPrinterData(openPrinterHandle, NLMCommNames,
                                               out outType, data, bytesToWrite, out bytesWritten) != 0
                                               || IsEpErrorCode(Encoding.UTF8.GetString(data, 0, (int)bytesWritten)))
                         {
@@ -248,9 +249,9 @@ namespace Zebra.Sdk.Comm.Usb.Driver.Internal
         private byte[] MergeCallerDataWithNlmCommand(byte[] data, int size, string command)
         {
             // command.Length counts characters. This equals the byte count only for ASCII commands
-            // like the constants above.
+            // like the constants above. The last byte stays zero and ends the value name.
             int commandSize = command.Length;
-            byte[] NLMCommNames = new byte[size + commandSize];
+            byte[] NLMCommNames = new byte[size + commandSize + 1];
             Array.Copy(Encoding.UTF8.GetBytes(command), NLMCommNames, commandSize);
             Array.Copy(data, 0, NLMCommNames, commandSize, size);
 
