@@ -73,8 +73,11 @@ namespace Zebra.Sdk.Comm.Usb.Driver
                 if (printer.Open())
                 {
                     // Only a successfully opened printer is stored, so a failed open can be
-                    // retried with the same name.
+                    // retried with the same name. When another thread stored the name first, this
+                    // printer's handle is closed again.
                     openPrinters.Add(printerName, printer);
+                    if (openPrinters.Get(printerName) != printer)
+                        printer.Close();
                     return true;
                 }
                 else { printer = null; }

@@ -3,8 +3,8 @@ using System;
 namespace Zebra.Sdk.Comm.Usb.Driver.Internal
 {
     /// <summary>
-    /// Holds a loaded patcher.dll and a per-printer context. Both are released on Dispose or when
-    /// construction fails.
+    /// Holds a loaded patcher.dll and a per-printer context. Both are released on Dispose, by the
+    /// finalizer, or when construction fails.
     /// </summary>
     internal class EPPatcherWrapper : DriverSettings
     {
@@ -121,10 +121,8 @@ namespace Zebra.Sdk.Comm.Usb.Driver.Internal
         {
             if (!disposedValue)
             {
-                if (disposing)
-                {
-                    ReleasePatcherLibrary();
-                }
+                // The context and the library are native, so the finalizer releases them too.
+                ReleasePatcherLibrary();
 
                 disposedValue = true;
             }
