@@ -165,8 +165,8 @@ namespace Zebra.Sdk.Comm.Usb.Direct
                     // IOCTL to query device ID
                     int readSize = dataStream.DeviceIOControl(IOCTL_PAR_QUERY_DEVICE_ID, data, (uint)data.Length);
 
-                    // Only a positive size leaves the loop or counts a retry; a zero-length reply
-                    // goes straight round again with a fresh buffer.
+                    // A zero-length reply goes round again with a fresh buffer, and counts as a
+                    // retry too, so a device that never answers ends the loop.
                     if (readSize > 0)
                     {
                         // resize according to data size as returned by DeviceIoCallback()
@@ -190,6 +190,10 @@ namespace Zebra.Sdk.Comm.Usb.Direct
                             retries++;
                             Thread.Sleep(100);
                         }
+                    }
+                    else if (retries++ >= totalRetries)
+                    {
+                        break;
                     }
                 }
             }
@@ -379,8 +383,7 @@ namespace Zebra.Sdk.Comm.Usb.Direct
             }
             catch (Exception)
             {
-                // On failure the partial data is dropped, and the caller gets an empty array.
-                bytesRead = 0;
+                // On failure the bytes received before it are kept, and the caller gets those.
             }
 
             // Trims the result to the bytes actually received; zero bytes gives an empty array.

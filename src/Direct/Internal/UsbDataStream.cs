@@ -226,8 +226,9 @@ namespace Zebra.Sdk.Comm.Usb.Direct.Internal
             {
                 try
                 {
-                    byte[] b2 = new byte[count];
-                    NativeOverlapped* nativeOverlapped = o.Pack(m_IOCompletionCallback, b2);
+                    // Pack pins the caller's buffer until the overlapped is freed, so it stays put
+                    // while the device fills it; gchBuffer only gives its address.
+                    NativeOverlapped* nativeOverlapped = o.Pack(m_IOCompletionCallback, buffer);
                     byte* intPtr;
 
                     intPtr = (byte*)(gchBuffer.AddrOfPinnedObject().ToInt64() + offset);
@@ -244,11 +245,13 @@ namespace Zebra.Sdk.Comm.Usb.Direct.Internal
                     }
 
                     int err = Marshal.GetLastWin32Error();
-                    // A pending result is returned for EndRead to wait on; any other error throws
-                    // with the Win32 code.
+                    // A pending result is returned for EndRead to wait on; any other error frees
+                    // the overlapped and the result's wait handle, and throws with the Win32 code.
                     if (err == NativeMethods.ERROR_IO_PENDING)
                         return ar;
 
+                    System.Threading.Overlapped.Free(nativeOverlapped);
+                    ar.Dispose();
                     throw new System.IO.IOException(string.Format("Unable to initialize read. Error code: {0}", err.ToString()));
                 }
                 finally
@@ -281,8 +284,8 @@ namespace Zebra.Sdk.Comm.Usb.Direct.Internal
                 try
                 {
                     int offsetToBuffer = 0;
-                    byte[] data = new byte[outBufferSize];
-                    NativeOverlapped* nativeOverlapped = o.Pack(m_IOCompletionCallback, data);
+                    // Pack pins outData until the overlapped is freed, so the reply lands in it.
+                    NativeOverlapped* nativeOverlapped = o.Pack(m_IOCompletionCallback, outData);
 
                     byte* intPtr;
                     intPtr = (byte*)(gchBuffer.AddrOfPinnedObject().ToInt64() + offsetToBuffer);
@@ -304,6 +307,8 @@ namespace Zebra.Sdk.Comm.Usb.Direct.Internal
                     if (err == NativeMethods.ERROR_IO_PENDING)
                         return ar;
 
+                    System.Threading.Overlapped.Free(nativeOverlapped);
+                    ar.Dispose();
                     throw new System.IO.IOException(string.Format("Unable to initialize write. Error code: {0}", err.ToString()));
                 }
                 finally
@@ -328,8 +333,9 @@ namespace Zebra.Sdk.Comm.Usb.Direct.Internal
 
             try
             {
-                byte[] b2 = new byte[count];
-                NativeOverlapped* nativeOverlapped = o.Pack(m_IOCompletionCallback, b2);
+                // Pack pins the caller's buffer until the overlapped is freed, so the device
+                // reads the bytes given.
+                NativeOverlapped* nativeOverlapped = o.Pack(m_IOCompletionCallback, buffer);
                 byte* intPtr;
 
                 intPtr = (byte*)(gchBuffer.AddrOfPinnedObject().ToInt64() + offset);
@@ -347,6 +353,8 @@ namespace Zebra.Sdk.Comm.Usb.Direct.Internal
                 if (err == NativeMethods.ERROR_IO_PENDING)
                     return ar;
 
+                System.Threading.Overlapped.Free(nativeOverlapped);
+                ar.Dispose();
                 throw new System.IO.IOException(string.Format("Unable to initialize write. Error code: {0}", err.ToString()));
             }
             finally
